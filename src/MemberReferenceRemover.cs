@@ -1,0 +1,5 @@
+namespace BooUpdater;
+
+public class MemberReferenceRemover(BooUpdateContext context) : ReplacingAstVisitor(context)
+{
+}

@@ -1,0 +1,5 @@
+namespace BooUpdater;
+
+public class StringBasedAddComponentReplacer(BooUpdateContext context) : ReplacingAstVisitor(context)
+{
+}

@@ -1,0 +1,5 @@
+namespace BooUpdater;
+
+public class TypeReferenceReplacer(BooUpdateContext context) : ReplacingAstVisitor(context)
+{
+}

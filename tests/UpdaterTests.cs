@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using APIUpdater.Framework.Configuration;
+using APIUpdater.Framework.Core;
+using BooUpdater;
+using Xunit;
+using static Host;
+
+// One class, so that no two tests swap standard error at once.
+public class UpdaterTests
+{
+    private string _log;
+
+    private Dictionary<string, string> Update(IConfigurationProvider configuration, params (string Name, string Text)[] scripts)
+    {
+        var log = new StringWriter();
+        var standardError = Console.Error;
+        Console.SetError(log);
+        try
+        {
+            return Host.Update(configuration ?? Configuration(), scripts.Select(script => new SourceFile(script.Name, script.Text))).ToDictionary(result => result.FileName, result => result.Contents);
+        }
+        finally
+        {
+            Console.SetError(standardError);
+            _log = log.ToString();
+        }
+    }
+
+    private string Update(string script, IConfigurationProvider configuration = null) => Update(configuration, ("Script.boo", script))["Script.boo"];
+
+    [Fact]
+    public void UpdateRunDropsBlankSourcesAndWarnsOfErrorsThatNoStepRewrites()
+    {
+        const string player = """
+            import UnityEngine
+
+            class Player(MonoBehaviour):
+                def Start():
+                    gameObject.AddComponent("NoSuchComponent")
+                    Jump()
+            """;
+        var results = Update(null, ("Player.boo", player), ("Empty.boo", "   \n"));
+
+        Assert.Equal(new Dictionary<string, string> { ["Player.boo"] = player }, results);
+        Assert.Contains("Player.boo' has compiler errors", _log);
+        Assert.Contains("Player.boo(6,9): Unknown identifier: 'Jump'", _log);
+        Assert.DoesNotContain("AddComponent", _log);
+    }
+
+    [Fact]
+    public void ResolverTakesTheFirstAssemblyThatDefinesTheName()
+    {
+        var unityEngine = typeof(UnityEngine.Rigidbody).Assembly;
+        var twin = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("Twin"), AssemblyBuilderAccess.Run);
+        var twinType = twin.DefineDynamicModule("Twin").DefineType("UnityEngine.Rigidbody", TypeAttributes.Public).CreateType();
+        var resolver = new Resolver();
+        resolver.Assemblies.Add(unityEngine);
+        resolver.Assemblies.Add(twin);
+
+        Assert.Same(typeof(UnityEngine.Rigidbody), resolver.ResolveType("UnityEngine.Rigidbody"));
+        Assert.Null(resolver.ResolveType("UnityEngine.NoSuchType"));
+        resolver.Assemblies.Insert(0, twin);
+        Assert.Same(twinType, resolver.ResolveType("UnityEngine.Rigidbody"));
+    }
+}
