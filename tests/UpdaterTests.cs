@@ -67,4 +67,29 @@ public class UpdaterTests
         resolver.Assemblies.Insert(0, twin);
         Assert.Same(twinType, resolver.ResolveType("UnityEngine.Rigidbody"));
     }
+
+    private const string Cutscene = """
+        import UnityEngine
+        import UnityEngine.Experimental.Director
+
+        class Cutscene(MonoBehaviour):
+            def Play(p as Playable):
+                q as Playable = Playable()
+                UnityEngine.Experimental.Director.Playable.Create()
+        """;
+
+    [Fact]
+    public void MovedTypesAreRewrittenAndTheirOldImportRemoved() => Assert.Equal("""
+        import UnityEngine
+
+
+        class Cutscene(MonoBehaviour):
+            def Play(p as UnityEngine.Playables.Playable):
+                q as UnityEngine.Playables.Playable = UnityEngine.Playables.Playable()
+                UnityEngine.Playables.Playable.Create()
+        """, Update(Cutscene));
+
+    [Fact]
+    public void AnImportStaysWhileATypeOfItsNamespaceIsUsed() =>
+        Assert.StartsWith("import UnityEngine\nimport UnityEngine.Experimental.Director\n", Update(Cutscene.Replace("p as Playable", "p as Playable, d as DirectorPlayer")));
 }
