@@ -92,4 +92,35 @@ public class UpdaterTests
     [Fact]
     public void AnImportStaysWhileATypeOfItsNamespaceIsUsed() =>
         Assert.StartsWith("import UnityEngine\nimport UnityEngine.Experimental.Director\n", Update(Cutscene.Replace("p as Playable", "p as Playable, d as DirectorPlayer")));
+
+    [Fact]
+    public void DeprecatedPropertiesBecomeGetComponentCallsInTabIndentedScripts() => Assert.EndsWith("""
+                self.GetComponent[of Rigidbody]().mass = 2
+                GetComponent[of Rigidbody]().mass = 3
+                body as Rigidbody = transform.GetComponent[of Rigidbody]()
+        """.Replace("    ", "\t"), Update("""
+        import UnityEngine
+
+        class Mover(MonoBehaviour):
+            def Start():
+                self.rigidbody.mass = 2
+                rigidbody.mass = 3
+                body as Rigidbody = transform.rigidbody
+        """.Replace("    ", "\t")));
+
+    [Fact]
+    public void GetComponentIsQualifiedWithoutItsImportAndTheScriptsOwnFieldIsLeft()
+    {
+        Assert.EndsWith("""
+                    self.rigidbody = 4
+                    transform.GetComponent[of UnityEngine.Rigidbody]().mass = 1
+            """, Update("""
+            class Lifter(UnityEngine.MonoBehaviour):
+                rigidbody as int
+                def Start():
+                    self.rigidbody = 4
+                    transform.rigidbody.mass = 1
+            """));
+        Assert.DoesNotContain("rigidbody", _log);
+    }
 }
