@@ -123,4 +123,35 @@ public class UpdaterTests
             """));
         Assert.DoesNotContain("rigidbody", _log);
     }
+
+    private const string Loader = """
+        import UnityEngine
+
+        class Loader(MonoBehaviour):
+            def Start(clip as AnimationClip, go as GameObject):
+                hand = transform.FindChild("Hand")
+                Application.LoadLevel(1)
+                gameObject.SampleAnimation(clip, 1)
+                go.SampleAnimation(clip, 2)
+                f = go.SampleAnimation
+        """;
+
+    [Fact]
+    public void MemberReferencesAreReplacedWithTheirTypeQualifiedAsRequired() => Assert.Contains("""
+                hand = transform.Find("Hand")
+                UnityEngine.SceneManagement.SceneManager.LoadScene(1)
+        """, Update(Loader));
+
+    [Fact]
+    public void MethodsAreRetargetedToTheirFirstArgument() => Assert.Contains("""
+                clip.SampleAnimation(gameObject, 1)
+                clip.SampleAnimation(go, 2)
+        """, Update(Loader));
+
+    [Fact]
+    public void AMethodReferenceThatIsNoCallIsOnlyReported()
+    {
+        Assert.EndsWith("        f = go.SampleAnimation", Update(Loader));
+        Assert.Contains("Script.boo(9,16): 'f = go.SampleAnimation' is not a method call", _log);
+    }
 }
