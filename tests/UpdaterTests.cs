@@ -154,4 +154,18 @@ public class UpdaterTests
         Assert.EndsWith("        f = go.SampleAnimation", Update(Loader));
         Assert.Contains("Script.boo(9,16): 'f = go.SampleAnimation' is not a method call", _log);
     }
+
+    [Fact]
+    public void TypeReferencesAreReplacedAsTheyWereWritten() => Assert.EndsWith("""
+            def Start(other as ParticleSystem):
+                emitter as ParticleSystem = GetComponent[of ParticleSystem]()
+                copy as UnityEngine.ParticleSystem = other
+        """, Update("""
+        import UnityEngine
+
+        class Sparks(MonoBehaviour):
+            def Start(other as ParticleEmitter):
+                emitter as ParticleEmitter = GetComponent[of ParticleEmitter]()
+                copy as UnityEngine.ParticleEmitter = other
+        """));
 }
