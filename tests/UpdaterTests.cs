@@ -168,4 +168,33 @@ public class UpdaterTests
                 emitter as ParticleEmitter = GetComponent[of ParticleEmitter]()
                 copy as UnityEngine.ParticleEmitter = other
         """));
+
+    [Fact]
+    public void StringBasedAddComponentCallsBecomeGenericCalls() => Assert.EndsWith("""
+                gameObject.AddComponent[of Rigidbody]()
+                gameObject.AddComponent[of Transform]()
+                gameObject.AddComponent[of UnityEngine.Playables.Playable]()
+        """, Update("""
+        import UnityEngine
+
+        class Builder(MonoBehaviour):
+            def Start():
+                gameObject.AddComponent("Rigidbody")
+                gameObject.AddComponent("UnityEngine.Transform")
+                gameObject.AddComponent("UnityEngine.Experimental.Director.Playable")
+        """));
+
+    [Fact]
+    public void AddComponentTakesAStringConstantAndLeavesANameThatResolvesToNothing() => Assert.EndsWith("""
+                gameObject.AddComponent[of Rigidbody]()
+                gameObject.AddComponent("NoSuchComponent")
+        """, Update("""
+        import UnityEngine
+
+        class Builder(MonoBehaviour):
+            static final BodyName = "Rigidbody"
+            def Start():
+                gameObject.AddComponent(BodyName)
+                gameObject.AddComponent("NoSuchComponent")
+        """));
 }
