@@ -197,4 +197,17 @@ public class UpdaterTests
                 gameObject.AddComponent(BodyName)
                 gameObject.AddComponent("NoSuchComponent")
         """));
+
+    [Fact]
+    public void StatementsReferringToRemovedMembersBecomePass() => Assert.EndsWith("""
+                pass
+                body.mass = 2
+        """, Update("""
+        import UnityEngine
+
+        class Sleeper(MonoBehaviour):
+            def Start(body as Rigidbody):
+                body.sleepVelocity = 1
+                body.mass = 2
+        """));
 }
