@@ -210,4 +210,33 @@ public class UpdaterTests
                 body.sleepVelocity = 1
                 body.mass = 2
         """));
+
+    private const string Display = """
+        import UnityEngine
+
+        class Display(MonoBehaviour):
+            def Start():
+                Screen.SetResolution(640, 480, 60)
+                Screen.SetResolution(640, 480, Rate())
+                f = Screen.SetResolution
+
+            def Rate() as int:
+                return 60
+        """;
+
+    [Fact]
+    public void RemovedArgumentsKeepTheirSideEffects()
+    {
+        var expected = Display.Replace("480, 60)", "480)").Replace("Screen.SetResolution(640, 480, Rate())", "SetResolution_6_44 = Rate(); Screen.SetResolution(640, 480)");
+        Assert.Equal(expected, Update(Display));
+        Assert.Contains("Script.boo(7,20): delegates to method 'UnityEngine.Screen.SetResolution' cannot be automatically updated", _log);
+    }
+
+    [Fact]
+    public void ARunOfRemovedArgumentsGivesItsVariablesInOrder()
+    {
+        var configuration = new ConfigurationProvider { MethodSignatureChanges = [new(Member("UnityEngine.Screen.SetResolution", "System.Int32", "System.Int32", "System.Int32"), [1, 2], false)] };
+        var script = Display.Replace("480, Rate()", "Width(), Rate()").Replace("def Rate()", "def Width() as int:\n        return 640\n    def Rate()");
+        Assert.Contains("        SetResolution_6_40 = Width(); SetResolution_6_48 = Rate(); Screen.SetResolution(640)\n", Update(script, configuration));
+    }
 }
