@@ -1,6 +1,4 @@
-using System.Linq;
 using Boo.Lang.Compiler.Ast;
-using Boo.Lang.Compiler.TypeSystem;
 
 namespace BooUpdater;
 
@@ -9,8 +7,7 @@ public class MemberReferenceRemover(BooUpdateContext context) : ReplacingAstVisi
     public override void OnMemberReferenceExpression(MemberReferenceExpression node)
     {
         base.OnMemberReferenceExpression(node);
-        var member = ResolveExpression<IMember>(node);
-        if (member == null || !Configuration.MemberReferencesToRemove.Any(spec => spec.Matches(member.AsReferenceSpec())))
+        if (!RefersToAnyOf(node, Configuration.MemberReferencesToRemove))
             return;
         var statement = node.FindRootStatement();
         UpdateCollector.Replace(statement.SourceRange(), Context.LanguageTraits.EmptyStatement, statement.LexicalInfo);

@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using System.Linq;
 using APIUpdater.Framework.Configuration;
 using APIUpdater.Framework.Core.Replacements;
 using APIUpdater.Framework.Log;
 using Boo.Lang.Compiler.Ast;
+using Boo.Lang.Compiler.TypeSystem;
 
 namespace BooUpdater;
 
@@ -25,6 +27,9 @@ public abstract class ReplacingAstVisitor(BooUpdateContext context) : DepthFirst
     /// </summary>
     protected T ResolveExpression<T>(Node node) where T : class =>
         node.ContainsAnnotation(BooUpdaterAnnotations.SourceLocationFixFailure) ? null : node.Entity as T;
+
+    protected bool RefersToAnyOf(Node node, IEnumerable<MemberReferenceSpec> members) =>
+        ResolveExpression<IMember>(node) is IMember member && members.Any(spec => spec.Matches(member.AsReferenceSpec()));
 
     protected void Log(string format, params object[] args) => context.Listener.Log(LogLevel.Warning, format, args);
 }
