@@ -27,7 +27,7 @@ namespace BooUpdater
 			// Only a member reference that is the callee of an invocation can be retargeted;
 			// anything else is logged and left unchanged.
 			var invocation = node.ParentNode as MethodInvocationExpression;
-			if (invocation == null)
+			if (invocation == null || invocation.Target != node)
 			{
 				LoggingService.LogInvalidExpressionInMethodRetargeting(Context.Listener, node.ParentNode.ToString(), node.LexicalInfo.ToString(), replacement.ToString());
 				return;

@@ -23,6 +23,7 @@ namespace BooUpdater
 		protected override void ProcessInvocation(MethodInvocationExpression invocation, string methodName, System.Collections.Generic.IEnumerable<int> removals)
 		{
 			lastRemovedIndex = -1;
+			lastArgNotRemoved = null;
 			base.ProcessInvocation(invocation, methodName, removals);
 		}
 

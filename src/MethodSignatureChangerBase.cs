@@ -29,7 +29,7 @@ namespace BooUpdater
             base.OnMemberReferenceExpression(node);
             // A method referenced without being called is a delegate use; its signature change is
             // only reported, not rewritten.
-            if (node.ParentNode is MethodInvocationExpression) return;
+            if ((node.ParentNode as MethodInvocationExpression)?.Target == node) return;
             IMethod resolvedMethod;
 			var signatureChange = ConfiguredUpdateFor(node, out resolvedMethod);
             if (signatureChange == null) return;
@@ -43,9 +43,8 @@ namespace BooUpdater
             var signatureChange = ConfiguredUpdateFor(node.Target, out method);
             if (signatureChange == null) return;
             ProcessInvocation(node, method.Name, signatureChange.Removals);
-            // Only the last matching invocation's setting survives, since each overwrites the
-            // flag.
-            RequiresMorePasses = signatureChange.ForceUpdateRound;
+            // Combined, so any matching invocation that asks for another pass gets it.
+            RequiresMorePasses |= signatureChange.ForceUpdateRound;
         }
 
         private MethodSignatureChangeConfig ConfiguredUpdateFor(Expression node, out IMethod resolvedMethod)
@@ -129,8 +128,8 @@ namespace BooUpdater
             var nextArg = NextArgument(argIndexToRemove);
             // For a last argument the preceding separator is removed too; otherwise the range
             // extends to just before the next argument, taking the trailing separator.
-            var start = previousArg != null && nextArg == null ? previousArg.EndSourceLocation.OffsetedBy(0, 1).SourcePosition() : argToRemove.LexicalInfo.SourcePosition();
-            var end = nextArg != null ? nextArg.LexicalInfo.OffsetedBy(0, -1).SourcePosition() : argToRemove.EndSourceLocation.SourcePosition();
+            var start = previousArg != null && nextArg == null ? previousArg.EndSourceLocation.OffsetedBy(0, 1).SourcePosition() : FindExpressionStart(argToRemove).SourcePosition();
+            var end = nextArg != null ? FindExpressionStart(nextArg).OffsetedBy(0, -1).SourcePosition() : argToRemove.EndSourceLocation.SourcePosition();
             var sourceRange = new SourceRange(start, end);
             
             UpdateCollector.Remove(sourceRange, argToRemove.LexicalInfo);

@@ -72,7 +72,7 @@ namespace BooUpdater
 			CollectReferencedTypesNameSpaces(node.Entity);
 		    // Only references that resolve to a type are rewritten; other names keep the default
 		    // traversal.
-		    if (node.ExpressionType == null || node.ExpressionType.EntityType != EntityType.Type) 
+		    if (node.Entity == null || node.Entity.EntityType != EntityType.Type) 
 			{ 
 				base.OnReferenceExpression(node);
 				return;
@@ -186,9 +186,8 @@ namespace BooUpdater
 		private void ChangeNamespace(Node node, SourceRange rangeToReplace, string replacement, bool forceUpdateRound)
 		{
 			UpdateCollector.Replace(rangeToReplace, replacement, node.LexicalInfo);
-			// Assigned rather than combined, so the last change in a pass decides whether another
-			// pass is needed.
-			RequiresMorePasses = forceUpdateRound;
+			// Combined, so any change in a pass that asks for another pass gets it.
+			RequiresMorePasses |= forceUpdateRound;
 			Context.State |= APIUpdaterState.ChangedNamespace;
 		}
 	}

@@ -55,11 +55,10 @@ public class UpdaterTests
     [Fact]
     public void ResolverTakesTheFirstAssemblyThatDefinesTheName()
     {
-        var unityEngine = typeof(UnityEngine.Rigidbody).Assembly;
         var twin = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("Twin"), AssemblyBuilderAccess.Run);
         var twinType = twin.DefineDynamicModule("Twin").DefineType("UnityEngine.Rigidbody", TypeAttributes.Public).CreateType();
         var resolver = new Resolver();
-        resolver.Assemblies.Add(unityEngine);
+        resolver.Assemblies.Add(typeof(UnityEngine.Rigidbody).Assembly);
         resolver.Assemblies.Add(twin);
 
         Assert.Same(typeof(UnityEngine.Rigidbody), resolver.ResolveType("UnityEngine.Rigidbody"));
@@ -76,6 +75,8 @@ public class UpdaterTests
             def Play(p as Playable):
                 q as Playable = Playable()
                 UnityEngine.Experimental.Director.Playable.Create()
+            def Count(Playable as int):
+                return Playable
         """;
 
     [Fact]
@@ -87,11 +88,21 @@ public class UpdaterTests
             def Play(p as UnityEngine.Playables.Playable):
                 q as UnityEngine.Playables.Playable = UnityEngine.Playables.Playable()
                 UnityEngine.Playables.Playable.Create()
+            def Count(Playable as int):
+                return Playable
         """, Update(Cutscene));
 
     [Fact]
     public void AnImportStaysWhileATypeOfItsNamespaceIsUsed() =>
         Assert.StartsWith("import UnityEngine\nimport UnityEngine.Experimental.Director\n", Update(Cutscene.Replace("p as Playable", "p as Playable, d as DirectorPlayer")));
+
+    [Fact]
+    public void AForcedPassIsKeptAfterALaterChangeThatNeedsNone()
+    {
+        var updater = new BooUpdater.BooUpdater(new ConfigurationProvider { MoveToNamespace = [new(Type("UnityEngine.Experimental.Director.Playable"), "A", true), new(Type("UnityEngine.Experimental.Director.DirectorPlayer"), "A", false)] });
+        updater.Update([new("Script.boo", Cutscene + "\n        d as DirectorPlayer")], [], [typeof(UnityEngine.Object).Assembly.Location]);
+        Assert.True(updater.RequiresMorePasses);
+    }
 
     [Fact]
     public void DeprecatedPropertiesBecomeGetComponentCallsInTabIndentedScripts() => Assert.EndsWith("""
@@ -134,6 +145,7 @@ public class UpdaterTests
                 gameObject.SampleAnimation(clip, 1)
                 go.SampleAnimation(clip, 2)
                 f = go.SampleAnimation
+                Screen.SetResolution(640, go.SampleAnimation)
         """;
 
     [Fact]
@@ -151,7 +163,7 @@ public class UpdaterTests
     [Fact]
     public void AMethodReferenceThatIsNoCallIsOnlyReported()
     {
-        Assert.EndsWith("        f = go.SampleAnimation", Update(Loader));
+        Assert.EndsWith("        f = go.SampleAnimation\n        Screen.SetResolution(640, go.SampleAnimation)", Update(Loader));
         Assert.Contains("Script.boo(9,16): 'f = go.SampleAnimation' is not a method call", _log);
     }
 
@@ -211,6 +223,8 @@ public class UpdaterTests
                 body.mass = 2
         """));
 
+    private static readonly MemberReferenceSpec SetResolution = Member("UnityEngine.Screen.SetResolution", "System.Int32", "System.Int32", "System.Int32");
+
     private const string Display = """
         import UnityEngine
 
@@ -230,13 +244,14 @@ public class UpdaterTests
         var expected = Display.Replace("480, 60)", "480)").Replace("Screen.SetResolution(640, 480, Rate())", "SetResolution_6_44 = Rate(); Screen.SetResolution(640, 480)");
         Assert.Equal(expected, Update(Display));
         Assert.Contains("Script.boo(7,20): delegates to method 'UnityEngine.Screen.SetResolution' cannot be automatically updated", _log);
+        Assert.Contains("(640, Rate())", Update(Display, new ConfigurationProvider { MethodSignatureChanges = [new(SetResolution, [1], false)] }));
     }
 
     [Fact]
     public void ARunOfRemovedArgumentsGivesItsVariablesInOrder()
     {
-        var configuration = new ConfigurationProvider { MethodSignatureChanges = [new(Member("UnityEngine.Screen.SetResolution", "System.Int32", "System.Int32", "System.Int32"), [1, 2], false)] };
-        var script = Display.Replace("480, Rate()", "Width(), Rate()").Replace("def Rate()", "def Width() as int:\n        return 640\n    def Rate()");
-        Assert.Contains("        SetResolution_6_40 = Width(); SetResolution_6_48 = Rate(); Screen.SetResolution(640)\n", Update(script, configuration));
+        var configuration = new ConfigurationProvider { MethodSignatureChanges = [new(SetResolution, [1, 2], false), new(Member("UnityEngine.Screen.SetResolution", "System.Int32", "System.Int32"), [0, 1], false)] };
+        var script = Display.Replace("480, Rate()", "Width(), Rate()").Replace("f = Screen.SetResolution", "Screen.SetResolution(Width(), Rate())").Replace("def Rate()", "def Width() as int:\n        return 640\n    def Rate()");
+        Assert.Contains("        SetResolution_6_40 = Width(); SetResolution_6_48 = Rate(); Screen.SetResolution(640)\n        SetResolution_7_35 = Width(); SetResolution_7_43 = Rate(); Screen.SetResolution()\n", Update(script, configuration));
     }
 }

@@ -66,13 +66,13 @@ public class ReturnStatement : Statement { }
 public abstract class Expression : Node { public IType ExpressionType; }
 public class ReferenceExpression : Expression { public string Name; public override string ToString() => Name; }
 public class MemberReferenceExpression : ReferenceExpression { public Expression Target; public override string ToString() => Target + "." + Name; }
-public class MethodInvocationExpression : Expression { public Expression Target; public List<Expression> Arguments; }
+public class MethodInvocationExpression : Expression { public Expression Target; public List<Expression> Arguments; public override string ToString() => $"{Target}({string.Join(", ", Arguments)})"; }
 public class GenericReferenceExpression : Expression { public Expression Target; public List<TypeReference> GenericArguments; }
 public class BinaryExpression : Expression { public Expression Left, Right; public override string ToString() => Left + " = " + Right; }
 public abstract class LiteralExpression : Expression { }
 public class SelfLiteralExpression : LiteralExpression { public override string ToString() => "self"; }
 public class StringLiteralExpression : LiteralExpression { public string Value; }
-public class IntegerLiteralExpression : LiteralExpression { public long Value; }
+public class IntegerLiteralExpression : LiteralExpression { public long Value; public override string ToString() => $"{Value}"; }
 
 public abstract class TypeReference : Node { }
 public class SimpleTypeReference : TypeReference { public string Name; public override string ToString() => Name; }
