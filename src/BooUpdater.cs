@@ -97,7 +97,7 @@ namespace BooUpdater
         /// Creates a fresh compiler each call and stores it in _compiler, which the setup methods
         /// below read, so it must be assigned before they run.
         /// </summary>
-        internal BooCompiler CreatAndInitializeCompiler(BooUpdateContext context, IEnumerable<SourceFile> inputs, IEnumerable<string> defines, IEnumerable<string> references)
+        internal BooCompiler CreateAndInitializeCompiler(BooUpdateContext context, IEnumerable<SourceFile> inputs, IEnumerable<string> defines, IEnumerable<string> references)
         {
             _compiler = CreateCompiler();
             SetupCompilerParameters(context, defines, references);
@@ -118,7 +118,7 @@ namespace BooUpdater
             {
                 Listener = new ConsoleUpdateListener(LogLevel.Debug, "Script Updater")
             };
-            CreatAndInitializeCompiler(context, inputs, defines, references);
+            CreateAndInitializeCompiler(context, inputs, defines, references);
             var result = _compiler.Run();
 
             // Must run after Run(), because the full source locations only exist once compilation

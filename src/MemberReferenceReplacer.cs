@@ -17,9 +17,9 @@ public class MemberReferenceReplacer(BooUpdateContext context) : ReplacingAstVis
             ApplyReplacement(node, replacement);
     }
 
-    protected virtual MemberReferenceReplacementConfig ConfigFor(MemberReferenceSpec tbf)
+    protected virtual MemberReferenceReplacementConfig ConfigFor(MemberReferenceSpec spec)
     {
-        return Configuration.MemberReferencesToReplace.SingleOrDefault(candidate => candidate.Source.Matches(tbf));
+        return Configuration.MemberReferencesToReplace.SingleOrDefault(candidate => candidate.Source.Matches(spec));
     }
 
     /// <summary>

@@ -17,9 +17,9 @@ namespace BooUpdater
 		{
 		}
 
-		protected override MemberReferenceReplacementConfig ConfigFor(MemberReferenceSpec tbf)
+		protected override MemberReferenceReplacementConfig ConfigFor(MemberReferenceSpec spec)
 		{
-			return Configuration.MethodRetargets.SingleOrDefault(candidate => candidate.Source.Matches(tbf));
+			return Configuration.MethodRetargets.SingleOrDefault(candidate => candidate.Source.Matches(spec));
 		}
 
 		protected override void ApplyReplacement(MemberReferenceExpression node, MemberReferenceReplacementConfig replacement)

@@ -113,7 +113,7 @@ namespace BooUpdater
 
         private void RemoveArgument(LexicalInfo insertLocation, int argIndexToRemove, string methodName)
         {
-            if (HasNonSideEffect(Invocation.Arguments[argIndexToRemove]))
+            if (IsSideEffectFree(Invocation.Arguments[argIndexToRemove]))
             {
                 RemoveSideEffectFreeArgument(argIndexToRemove);
             }
@@ -136,7 +136,7 @@ namespace BooUpdater
         }
 
        
-        private bool HasNonSideEffect(Expression argument)
+        private bool IsSideEffectFree(Expression argument)
         {
 			// Literals, and references resolving to a method or event, are dropped outright; an
 			// unresolved entity is assumed to have side effects.

@@ -20,7 +20,7 @@ namespace BooUpdater
 	class NamespaceChanger : ReplacingAstVisitor
 	{
 		private readonly IList<string> movedFrom = new List<string>();
-		private readonly IList<string> seemNamespaces = new List<string>();
+		private readonly IList<string> seenNamespaces = new List<string>();
 		/// <summary>
 		/// These namespaces are never removed as imports.
 		/// </summary>
@@ -34,7 +34,7 @@ namespace BooUpdater
 			// An import is removed only if a type moved out of it and no resolved type still lives
 			// in it; this relies on imports being visited after the references that fill these
 			// lists.
-			if (!movedFrom.Contains(node.Namespace) || seemNamespaces.Contains(node.Namespace) || autoImportedByUnityScript.Contains(node.Namespace)) return;
+			if (!movedFrom.Contains(node.Namespace) || seenNamespaces.Contains(node.Namespace) || autoImportedByUnityScript.Contains(node.Namespace)) return;
 			UpdateCollector.Remove(node.SourceRange(), node.LexicalInfo);
 		}
 
@@ -128,8 +128,8 @@ namespace BooUpdater
 			// Nested types carry the namespace of their outermost declaring type.
 			while (type.IsNested)
 				type = type.DeclaringType;
-			if(!seemNamespaces.Contains(type.Namespace))
-				seemNamespaces.Add(type.Namespace);
+			if(!seenNamespaces.Contains(type.Namespace))
+				seenNamespaces.Add(type.Namespace);
 		}
 
 		private void ChangeNamespaceIfNeeded(Node node, string typeName, SourceRange rangeToReplace, Func<NamespaceChangeMixin, bool> extraValidation)
