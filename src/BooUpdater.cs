@@ -88,9 +88,7 @@ namespace BooUpdater
 
             // All steps only record edits in the collector; the source text is rewritten once
             // here, after every step has visited the tree.
-            IEnumerable<SourceFile> results = context.Collector.ApplyOn(validSources);
-
-            return results;
+            return context.Collector.ApplyOn(validSources);
         }
 
         /// <summary>
@@ -142,11 +140,9 @@ namespace BooUpdater
 
         private static void ReportCompilerErrors(CompilerContext result, BooUpdateContext context)
         {
-            var errors = result.Errors;
-
             // Errors whose message contains "(UnityUpgradable)" are left out since they mark
             // exactly what the update passes are meant to rewrite.
-            var relevantErrors = errors.Where(err => !err.Message.Contains("(UnityUpgradable)"));
+            var relevantErrors = result.Errors.Where(err => !err.Message.Contains("(UnityUpgradable)"));
 
             if (!relevantErrors.Any())
                 return;

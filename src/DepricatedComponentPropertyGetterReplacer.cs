@@ -39,10 +39,9 @@ namespace BooUpdater
 
             var lexInfo = node.LexicalInfo;
 
-            var propertyOffet = node.Name.Length;
             // The range length is taken from the member name minus one, so it is tied to where the
             // node's lexical info starts.
-            UpdateCollector.Replace(lexInfo.SourceRangeWithLength(propertyOffet - 1), ReplacementMethodCallFor(toProcess.PropertyType, node.ExpressionType), lexInfo, null);
+            UpdateCollector.Replace(lexInfo.SourceRangeWithLength(node.Name.Length - 1), ReplacementMethodCallFor(toProcess.PropertyType, node.ExpressionType), lexInfo, null);
             // Requests another pass, which for UnityScript makes the method retargeting step be
             // skipped later in this run.
             RequiresMorePasses = true;

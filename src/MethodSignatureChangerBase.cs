@@ -148,8 +148,7 @@ namespace BooUpdater
 
         protected static LexicalInfo FindExpressionStart(Node node)
         {
-            var root = node.FindExpressionRoot();
-            return root.LexicalInfo;
+            return node.FindExpressionRoot().LexicalInfo;
         }
 
         protected string VariableNameFor(string methodName, Expression argument)
