@@ -126,10 +126,11 @@ namespace BooUpdater
 
             var previousArg = PreviousArgument(argIndexToRemove);
             var nextArg = NextArgument(argIndexToRemove);
-            // For a last argument the preceding separator is removed too; otherwise the range
-            // extends to just before the next argument, taking the trailing separator.
-            var start = previousArg != null && nextArg == null ? previousArg.EndSourceLocation.OffsetedBy(0, 1).SourcePosition() : FindExpressionStart(argToRemove).SourcePosition();
-            var end = nextArg != null ? FindExpressionStart(nextArg).OffsetedBy(0, -1).SourcePosition() : argToRemove.EndSourceLocation.SourcePosition();
+            var inTrailingRun = argIndexToRemove >= RemovingAllArgsStartingAt;
+            // In the trailing run of removals the preceding separator is removed too; otherwise the
+            // range extends to just before the next argument, taking the trailing separator.
+            var start = previousArg != null && inTrailingRun ? previousArg.EndSourceLocation.OffsetedBy(0, 1).SourcePosition() : FindExpressionStart(argToRemove).SourcePosition();
+            var end = !inTrailingRun ? FindExpressionStart(nextArg).OffsetedBy(0, -1).SourcePosition() : argToRemove.EndSourceLocation.SourcePosition();
             var sourceRange = new SourceRange(start, end);
             
             UpdateCollector.Remove(sourceRange, argToRemove.LexicalInfo);

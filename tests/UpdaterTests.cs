@@ -252,6 +252,6 @@ public class UpdaterTests
     {
         var configuration = new ConfigurationProvider { MethodSignatureChanges = [new(SetResolution, [1, 2], false), new(Member("UnityEngine.Screen.SetResolution", "System.Int32", "System.Int32"), [0, 1], false)] };
         var script = Display.Replace("480, Rate()", "Width(), Rate()").Replace("f = Screen.SetResolution", "Screen.SetResolution(Width(), Rate())").Replace("def Rate()", "def Width() as int:\n        return 640\n    def Rate()");
-        Assert.Contains("        SetResolution_6_40 = Width(); SetResolution_6_48 = Rate(); Screen.SetResolution(640)\n        SetResolution_7_35 = Width(); SetResolution_7_43 = Rate(); Screen.SetResolution()\n", Update(script, configuration));
+        Assert.Contains("(640)\n        SetResolution_6_40 = Width(); SetResolution_6_48 = Rate(); Screen.SetResolution(640)\n        SetResolution_7_35 = Width(); SetResolution_7_43 = Rate(); Screen.SetResolution()\n", Update(script, configuration));
     }
 }
